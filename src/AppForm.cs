@@ -301,7 +301,7 @@ namespace DropForBusiness
                 using (var wc = new WebClient())
                 {
                     wc.Headers[HttpRequestHeader.CacheControl] = "no-cache";
-                    json = await wc.DownloadStringTaskAsync(new Uri("https://vendor-downloads.example/downloads/latest.json?t=" + DateTime.UtcNow.Ticks));
+                    json = await wc.DownloadStringTaskAsync(new Uri((Environment.GetEnvironmentVariable("DFB_UPDATE_URL") ?? "https://vendor-downloads.example/downloads/latest.json") + "?t=" + DateTime.UtcNow.Ticks));
                 }
                 var info = Updater.Read(json);
                 if (info == null) throw new Exception("The update information from Drop could not be checked.");
