@@ -1,5 +1,5 @@
 // Stand-in for the downloaded installer: it records the arguments it was started with in a file beside
-// itself (Setup.exe.args), and exits.
+// itself (its file name with .args added), and exits.
 using System.IO;
 using System.Reflection;
 
