@@ -27,7 +27,7 @@ namespace DropForBusiness
         public AppForm()
         {
             Text = "Drop for Business";
-            Icon = System.Drawing.Icon.ExtractAssociatedIcon(System.Windows.Forms.Application.ExecutablePath);
+            Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
             BackColor = Program.Page;
             StartPosition = FormStartPosition.CenterScreen;
             Size = new Size(1280, 820);
@@ -248,8 +248,8 @@ namespace DropForBusiness
             var names = new List<string>();
             // A failure while listing still sends a reply, with an empty list or an empty default,
             // so the page is not left waiting.
-            try { foreach (string n in System.Drawing.Printing.PrinterSettings.InstalledPrinters) names.Add(n); } catch { }
-            string def = ""; try { def = new System.Drawing.Printing.PrinterSettings().PrinterName; } catch { }
+            try { foreach (string n in PrinterSettings.InstalledPrinters) names.Add(n); } catch { }
+            string def = ""; try { def = new PrinterSettings().PrinterName; } catch { }
             Tell(new Dictionary<string, object> { { "type", "printers" }, { "list", names }, { "default", def } });
         }
 
@@ -283,7 +283,7 @@ namespace DropForBusiness
             string target = printer;
             // With no printer named, the drawer pulse goes to the default printer, the same one an
             // unnamed print uses.
-            if (string.IsNullOrEmpty(target)) { try { target = new System.Drawing.Printing.PrinterSettings().PrinterName; } catch { } }
+            if (string.IsNullOrEmpty(target)) { try { target = new PrinterSettings().PrinterName; } catch { } }
             string fail = RawPrinter.Send(target, new byte[] { 0x1B, 0x70, 0x00, 0x19, 0xFA });
             if (fail != null) Tell(new Dictionary<string, object> { { "type", "print-error" }, { "message", "The cash drawer did not open: " + fail } });
             else if (asked) Tell(new Dictionary<string, object> { { "type", "drawer-done" } });
@@ -297,7 +297,7 @@ namespace DropForBusiness
             try
             {
                 string json;
-                System.Net.ServicePointManager.SecurityProtocol |= System.Net.SecurityProtocolType.Tls12;
+                ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
                 using (var wc = new WebClient())
                 {
                     wc.Headers[HttpRequestHeader.CacheControl] = "no-cache";
@@ -308,8 +308,8 @@ namespace DropForBusiness
                 string avail = Convert.ToString(info["v"]);
                 // latest.json may list bad versions; a build on that list is offered the current release
                 // even when that release is not newer.
-                bool onBad = info.ContainsKey("bad") && info["bad"] is System.Collections.ArrayList
-                             && ((System.Collections.ArrayList)info["bad"]).Contains("1.8.7");
+                bool onBad = info.ContainsKey("bad") && info["bad"] is ArrayList
+                             && ((ArrayList)info["bad"]).Contains("1.8.7");
                 // Example: this build is 1.8.7 and it appears on the bad list. If the current
                 // release is 1.8.6, it is still offered. If the current release is 1.8.7 itself,
                 // it is not.
@@ -381,7 +381,7 @@ namespace DropForBusiness
                     if (ok) break;
                     // The waits are 4 seconds after the first failure and 8 seconds after the
                     // second. A third failure throws before any wait.
-                    await System.Threading.Tasks.Task.Delay(4000 * attempt);
+                    await Task.Delay(4000 * attempt);
                 }
                 // The file is checked against the published hash before it is run. A file that
                 // does not match is deleted, so it is not kept in the temp folder.
@@ -420,7 +420,7 @@ namespace DropForBusiness
             if (!uri.StartsWith("https:", StringComparison.OrdinalIgnoreCase) && !uri.StartsWith("http:", StringComparison.OrdinalIgnoreCase)
                 && !uri.StartsWith("mailto:", StringComparison.OrdinalIgnoreCase) && !uri.StartsWith("tel:", StringComparison.OrdinalIgnoreCase)
                 && !uri.StartsWith("whatsapp:", StringComparison.OrdinalIgnoreCase)) return;
-            try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(uri) { UseShellExecute = true }); } catch { }
+            try { Process.Start(new ProcessStartInfo(uri) { UseShellExecute = true }); } catch { }
         }
     }
 }
