@@ -197,7 +197,7 @@ namespace DropForBusiness
                     var req = (HttpWebRequest)WebRequest.Create(u);
                     req.Timeout = 25000; req.ReadWriteTimeout = 25000; req.AllowAutoRedirect = true;
                     req.UserAgent = "Mozilla/5.0 (Windows NT 10.0) DropForBusiness/1.8.7";
-                    using (var resp = (HttpWebResponse)req.GetResponse())
+                    using (var resp = req.GetResponse())
                     using (var stream = resp.GetResponseStream())
                     using (var ms = new MemoryStream())
                     {
