@@ -201,14 +201,14 @@ namespace DropForBusiness
                     using (var stream = resp.GetResponseStream())
                     using (var ms = new MemoryStream())
                     {
-                        byte[] storage = new byte[65536]; long total = 0; int n;
-                        while ((n = stream.Read(storage, 0, storage.Length)) > 0)
+                        byte[] buffer = new byte[65536]; long total = 0; int n;
+                        while ((n = stream.Read(buffer, 0, buffer.Length)) > 0)
                         {
                             total += n;
                             // The size is counted while reading, so a long response stops at 8 MB
                             // without being held in memory first.
                             if (total > 8 * 1024 * 1024) throw new Exception("The picture is too big.");
-                            ms.Write(storage, 0, n);
+                            ms.Write(buffer, 0, n);
                         }
                         byte[] bytes = ms.ToArray();
                         string kind = SniffImage(bytes);
